@@ -22,8 +22,8 @@ namespace Evritra.Modern.Plugins.MultimodeDetectPlugin
         private string szTimeElapsed = string.Empty;
 
         /// <summary>
-        /// Mode and elapsed time are read once here, when the responder is created, and are then
-        /// kept for the agent's lifetime.
+        /// Mode and elapsed time are first read here, when the responder is created; the mode is
+        /// read again on every event.
         /// </summary>
         public MultimodeDetectAgent()
         {
@@ -154,6 +154,7 @@ namespace Evritra.Modern.Plugins.MultimodeDetectPlugin
                 return false;
             }
 
+            szYogaMode = GetYogaMode();
             UserEvent objUserEvent = new UserEvent("TaskAction", DataClassification.EndUserPseudonymousInformation, DateTime.Now)
             {
                 Variables = new List<UserEventVariable>

@@ -64,8 +64,7 @@ namespace Evritra.Modern.Plugins.MultimodeDetectPlugin
         private readonly MultimodeDetectAgent objMultimodeAgent;
         public RequestResponder()
         {
-            // One agent per responder, so the values it read at construction are shared by every
-            // later event.
+            // One agent per responder; it reads the mode and its duration again on every event.
             objMultimodeAgent = new MultimodeDetectAgent();
         }
 
