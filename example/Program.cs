@@ -2,7 +2,6 @@
 // event and one app request, and prints what comes back.
 using System;
 using Evritra.Modern.CoreTypes.Events.Registry;
-using Evritra.Modern.Plugins.MultimodeDetectPlugin;
 
 namespace Evritra.Modern.Plugins.MultimodeDetectPlugin.Example
 {

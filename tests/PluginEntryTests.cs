@@ -3,7 +3,6 @@ using System.IO;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using Evritra.Modern.CoreTypes.Events.Registry;
-using Evritra.Modern.Plugins.MultimodeDetectPlugin;
 using Microsoft.Win32;
 using Xunit;
 
