@@ -271,8 +271,12 @@ namespace Evritra.Modern.Plugins.MultimodeDetectPlugin
             DateTime dtModeStart = DateTime.Now;
             dtModeStart = GetCurrentModeTimeStamp();
 
-            // Seconds rounded down; for example, 10:00:00 to 10:02:30.9 gives "150". With the
-            // MaxValue fallback the result is a large negative number.
+            // Seconds rounded down; for example, 10:00:00 to 10:02:30.9 gives "150". A missing or
+            // unreadable timestamp (the MaxValue fallback) gives "NULL".
+            if (dtModeStart == DateTime.MaxValue)
+            {
+                return "NULL";
+            }
             return (Math.Floor((DateTime.Now - dtModeStart).TotalSeconds)).ToString();
         }
 
