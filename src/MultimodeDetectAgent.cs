@@ -149,7 +149,7 @@ namespace Evritra.Modern.Plugins.MultimodeDetectPlugin
             if (!IsTelemetryEnable())
             {
                 Constants.DbgWriteLine("CreateTelemetryData() -> Metrics function is disabled by user");
-                Logger.Log(Evritra.Modern.Utilities.Services.Logging.Logger.LogSeverity.Info, "CreateTelemetryData() -> Metrics function is disabled by user");
+                Logger.Log(Logger.LogSeverity.Info, "CreateTelemetryData() -> Metrics function is disabled by user");
 
                 return false;
             }

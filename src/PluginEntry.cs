@@ -71,7 +71,7 @@ namespace Evritra.Modern.Plugins.MultimodeDetectPlugin
         public async Task<EventResponse> HandleRegistryChange(EventReaction eventDetails)
         {
             Constants.DbgWriteLine("Enter -> MultimodeDetectPlugin HandleRegistryChange()");
-            Logger.Log(Evritra.Modern.Utilities.Services.Logging.Logger.LogSeverity.Info, "Enter -> MultimodeDetectPlugin HandleRegistryChange()");
+            Logger.Log(Logger.LogSeverity.Info, "Enter -> MultimodeDetectPlugin HandleRegistryChange()");
             // The work runs synchronously on the calling thread; Task.FromResult only wraps the
             // finished result.
             return await Task.FromResult(objMultimodeAgent.CreateMultimodeUpdateResponce());
