@@ -192,7 +192,7 @@ namespace Evritra.Modern.Plugins.MultimodeDetectPlugin
                 }
                 // A missing value converts to 0, meaning disabled; a non-numeric string throws and
                 // also leaves it disabled.
-                bIsMetricsEnable = ((Convert.ToUInt32(registryKey.GetValue(Constants.szRegSettingsMetrics))) == 1) ? true : false;
+                bIsMetricsEnable = Convert.ToUInt32(registryKey.GetValue(Constants.szRegSettingsMetrics)) == 1;
 
             }
             catch (Exception ex)
@@ -267,9 +267,7 @@ namespace Evritra.Modern.Plugins.MultimodeDetectPlugin
         /// </summary>
         private String GetModeTimeElapsed()
         {
-            // This initial value is always overwritten on the next line.
-            DateTime dtModeStart = DateTime.Now;
-            dtModeStart = GetCurrentModeTimeStamp();
+            DateTime dtModeStart = GetCurrentModeTimeStamp();
 
             // Seconds rounded down; for example, 10:00:00 to 10:02:30.9 gives "150". A missing or
             // unreadable timestamp (the MaxValue fallback) gives "NULL".
@@ -277,7 +275,7 @@ namespace Evritra.Modern.Plugins.MultimodeDetectPlugin
             {
                 return "NULL";
             }
-            return (Math.Floor((DateTime.Now - dtModeStart).TotalSeconds)).ToString();
+            return Math.Floor((DateTime.Now - dtModeStart).TotalSeconds).ToString();
         }
 
         /// <summary>

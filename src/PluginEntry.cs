@@ -41,8 +41,7 @@ namespace Evritra.Modern.Plugins.MultimodeDetectPlugin
             WaitHandle cancelEvent)
         {
 
-            string output = null;
-            output = _pluginEntryWrapper.HandleAppRequest(contractRequestXml, responseFunction, cancelEvent);
+            string output = _pluginEntryWrapper.HandleAppRequest(contractRequestXml, responseFunction, cancelEvent);
             // The result is both pushed through the callback, when one is given, and returned.
             responseFunction?.Invoke(output);
             return output;
