@@ -1,5 +1,4 @@
 using System;
-using Evritra.Modern.Utilities.Services.Logging;
 
 namespace Evritra.Modern.Plugins.MultimodeDetectPlugin
 {

@@ -1,13 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Reflection;
-using System.Security.Principal;
 using Evritra.ImController.EventLogging;
 using Evritra.ImController.EventLogging.Model;
 using Evritra.ImController.EventLogging.Services;
 using Evritra.Modern.ImController.ImClient.Models;
-using Evritra.Modern.ImController.PluginUtilities;
 using Microsoft.Win32;
 
 using Evritra.Modern.Utilities.Services.Logging;
